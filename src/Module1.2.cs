@@ -17,7 +17,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void OnRepeatCollapseCommand(CConRowsView* e)
     {
-        uint num = GetDlgCtrlID((CConRowsFrame*)GetParentFrame((CWnd*)e));
+        uint num = GetDlgCtrlID((CConRowsFrame*)CWnd_GetParentFrame((CWnd*)e));
         if (num != 26078u)
         {
             if (num != 26079u)
@@ -404,7 +404,7 @@ internal partial class Module1
 
     internal static unsafe void OnUpdate(CConRowsView* e, CView* pSender, int lHint, CObject* pHint)
     {
-        CConRowsFrame_OnViewChanged((CConRowsFrame*)GetParentFrame((CWnd*)e));
+        CConRowsFrame_OnViewChanged((CConRowsFrame*)CWnd_GetParentFrame((CWnd*)e));
         RefreshGridView(e);
     }
 
@@ -457,7 +457,7 @@ internal partial class Module1
         *(int*)((byte*)e + 280) = -1;
         if (num != -1)
         {
-            ConDataGridView val = GetGridView(e);
+            ConDataGridView val = CConRowsView_DataGridView(e);
             if (val != null)
             {
                 if (num >= 0)
@@ -477,7 +477,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe bool IsValidRecordIndex(CConRowsView* e, int recIndex, bool* bNew)
     {
-        if (GetAseRecordset(e) == null)
+        if (GetRecordset(e) == null)
         {
             return false;
         }
@@ -521,7 +521,7 @@ internal partial class Module1
         {
             return true;
         }
-        ConDataGridView obj = GetGridView(e);
+        ConDataGridView obj = CConRowsView_DataGridView(e);
         if (obj == null)
         {
             return false;
@@ -543,7 +543,7 @@ internal partial class Module1
     {
         if (IsEditing(e))
         {
-            ConDataGridView val = GetGridView(e);
+            ConDataGridView val = CConRowsView_DataGridView(e);
             if (val == null)
             {
                 return true;
@@ -584,7 +584,7 @@ internal partial class Module1
         CPrintPreviewState* val2;
         if (*((byte*)e + 273) != 0)
         {
-            CConRowsFrame* frame = (CConRowsFrame*)GetParentFrame((CWnd*)e);
+            CConRowsFrame* frame = (CConRowsFrame*)CWnd_GetParentFrame((CWnd*)e);
             *(sbyte*)((byte*)e + 273) = 0;
             if (frame != null)
             {
@@ -601,7 +601,7 @@ internal partial class Module1
         }
         else
         {
-            val = (CConRowsFrame*)GetParentFrame((CWnd*)e);
+            val = (CConRowsFrame*)CWnd_GetParentFrame((CWnd*)e);
             if (val != null)
             {
                 CConRowsFrame_EnableDocking(val, true, false);
@@ -627,7 +627,7 @@ internal partial class Module1
             {
                 if (!flag)
                 {
-                    operator_delete((void*)val3);
+                    OperatorDelete((void*)val3);
                 }
             }
             // If preview cannot start, a message is shown and each earlier step is undone: the
@@ -640,7 +640,7 @@ internal partial class Module1
                 {
                     CConRowsFrame_EnableDocking(val, false, true);
                 }
-                operator_delete((void*)val2);
+                OperatorDelete((void*)val2);
             }
         }
     }
@@ -652,7 +652,7 @@ internal partial class Module1
     internal static unsafe void OnEndPrintPreview(CConRowsView* e, CDC* pDC, CPrintInfo* pInfo)
     {
         CView_OnEndPrintPreview((CView*)e, pDC, pInfo);
-        CConRowsFrame* val = (CConRowsFrame*)GetParentFrame((CWnd*)e);
+        CConRowsFrame* val = (CConRowsFrame*)CWnd_GetParentFrame((CWnd*)e);
         if (*((byte*)e + 273) == 0 && val != null)
         {
             CConRowsFrame_EnableDocking(val, false, true);
@@ -661,7 +661,7 @@ internal partial class Module1
         Control val2 = null;
         if (ptr != null)
         {
-            val2 = GetWinFormsControl(ptr);
+            val2 = PointWinFormToControl(ptr);
         }
         ConDataGridControl obj = (ConDataGridControl)val2;
         ConDataGridView obj2;
@@ -690,7 +690,7 @@ internal partial class Module1
         Control val = null;
         if (ptr != null)
         {
-            val = GetWinFormsControl(ptr);
+            val = PointWinFormToControl(ptr);
         }
         ConDataGridControl obj = (ConDataGridControl)val;
         ConDataGridView obj2;
@@ -779,7 +779,7 @@ internal partial class Module1
     {
         if (!((HandledEventArgs)e).Handled)
         {
-            ConDataGridView val = GetGridView(o);
+            ConDataGridView val = CConRowsView_DataGridView(o);
             if (val != null)
             {
                 if (e.IndexOfColumnSorted >= 0 && e.IndexOfColumnSorted < ((DataGridView)val).ColumnCount && e.SortOrder != SortOrder.None)

@@ -407,8 +407,7 @@ internal partial class Module1
             row = nRow - 1;
             break;
         case CConDataView.eSelectType.eSelectRange:
-            SelectRowRange(view, szRange, nActualRowsSelected);
-            return SelectEntireRow(view, szRange, nActualRowsSelected, nFindExact, nFindAll);
+            return SelectRowRange(view, szRange, nActualRowsSelected);
         case CConDataView.eSelectType.eSelectFind:
             return SelectEntireRow(view, szRange, nActualRowsSelected, nFindExact, nFindAll);
         default:
@@ -652,7 +651,7 @@ internal partial class Module1
         CWinFormsControlSite* pSite = *(CWinFormsControlSite**)((nint)view + 172);
         Control control = null;
         if (pSite != null)
-            control = ControlSiteGetControl(pSite);
+            control = PointWinFormToControl(pSite);
         // A null control casts to null. A control of another type throws InvalidCastException
         // instead of giving null.
         ConDataGridControl pControl = (ConDataGridControl)control;

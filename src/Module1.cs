@@ -473,7 +473,7 @@ internal partial class Module1
             return false;
 
         // Unlike the other commands, this returns the rows view's own result.
-        return CConRowsView_SelectRecords(@__this->m_pRowsView, eType, szRange, nActualRowsSelected, nFindExact, nFindAll);
+        return SelectRows(@__this->m_pRowsView, eType, szRange, nActualRowsSelected, nFindExact, nFindAll);
     }
 
 
