@@ -166,8 +166,47 @@ internal unsafe partial class Module1
         return true;
     }
 
+    /// <summary>The Options button: the options menu, its options checked and what the view cannot do grayed, placed
+    /// under the button; the chosen command goes to the frame.</summary>
     internal static void CConDataView_OnCBOptions(CConDataView* @__this)
     {
-        throw new System.NotImplementedException("The frame, link templates, links, labels, reactors and the bar");
+        CConRowsFrame* pFrame = @__this->m_pRowsFrame;
+        CConRowsView* pView = @__this->m_pRowsView;
+        if (pFrame == null || pView == null)
+            return;
+        CMenu menu = default(CMenu);
+        if (CMenu_LoadMenuW(&menu, IDR_OPTIONS_MENU) == 0)
+            return;
+        CMenu* popup = CMenu_GetSubMenu(&menu, 0);
+        CMenu_CheckMenuItem(popup, ID_AUTO_VIEW, pFrame->m_bAutoView ? 8u : 0u /* MF_CHECKED */);
+        CMenu_CheckMenuItem(popup, ID_AUTO_SELECT, pFrame->m_bAutoSelect ? 8u : 0u);
+        CMenu_CheckMenuItem(popup, ID_TOGGLE_LINK_OPTION, pFrame->m_bLinkOption ? 8u : 0u);
+        CMenu_CheckMenuItem(popup, ID_TOGGLE_LABEL_OPTION, pFrame->m_bLabelOption ? 8u : 0u);
+        uint* items = stackalloc uint[8];
+        int n = 0;
+        if (!pFrame->m_bAutoViewEnabled)
+            items[n++] = ID_AUTO_VIEW;
+        if (!pFrame->m_bAutoSelectEnabled)
+            items[n++] = ID_AUTO_SELECT;
+        if (!CConRowsView_CanAddRows(pView))
+        {
+            items[n++] = ID_ADD_ROW;
+            items[n++] = ID_GOTO_NEW_ROW;
+        }
+        if (!CConRowsView_CanCutCopy(pView))
+        {
+            items[n++] = ID_EDIT_CUT;
+            items[n++] = ID_EDIT_COPY;
+        }
+        if (!CConRowsView_CanPaste(pView))
+            items[n++] = ID_EDIT_PASTE;
+        items[n] = 0;
+        CConRowsView_AutoMergeMenus(pView, popup, items, 1u /* MF_GRAYED */);
+        CMenu_SetDefaultItem(popup, ID_AUTO_VIEW, 0);
+        tagPOINT pt = new tagPOINT { y = 26 };
+        CWnd_ClientToScreen((CWnd*)@__this, &pt);
+        uint nCmd = TrackPopupMenu(popup->m_hMenu, 0x100u /* TPM_RETURNCMD */, pt.x, pt.y, 0, ((CWnd*)@__this)->m_hWnd, null);
+        if (nCmd != 0)
+            SendMessageW(*(HWND__**)((byte*)pFrame + 32), 273u /* WM_COMMAND */, nCmd, 0);
     }
 }

@@ -391,7 +391,7 @@ internal partial class Module1
         {
         case CConDataView.eSelectType.eSelectAll:
             SelectAllRows(view);
-            *nActualRowsSelected = GetVisibleRowCount(view);
+            *nActualRowsSelected = GetLastVisibleNonNewRow(view) + 1;
             return bRtn;
         case CConDataView.eSelectType.eSelectFirst:
             row = 0;
@@ -759,7 +759,7 @@ internal partial class Module1
     //----------------------------------------------------------------------------
     internal static unsafe int GetLastVisibleNonNewRow(CConRowsView* view)
     {
-        return GetVisibleRowCount(view) - 1;
+        return GetVisibleRowCount(view) - (GetNewRowIndex(view) >= 0 ? 2 : 1);
     }
 
     //----------------------------------------------------------------------------

@@ -130,7 +130,7 @@ internal unsafe partial class Module1
         }
         @__this->vfptr = s_vtblRowsView;
         @__this->m_nEditRow = -1;
-        @__this->m_nLastRow = -1;
+        @__this->m_nClickedRow = -1;
         @__this->m_rowCache.m_nRowIndex = -1;
         @__this->m_delegateMap.m_proxy = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
         return @__this;
@@ -393,7 +393,6 @@ internal unsafe partial class Module1
     private static void ApplyAutoStates(CConRowsView* e)
     {
         var pFrame = (CConRowsFrame*)CWnd_GetParentFrame((CWnd*)e);
-        e->m_nLastRow = GetCurrentRow(e);
         if (pFrame == null)
             return;
         if (pFrame->m_bAutoViewEnabled && pFrame->m_bAutoView)
@@ -402,13 +401,13 @@ internal unsafe partial class Module1
             SelectLinkedObjects(e);
     }
 
-    /// <summary>Steps the current row by nStep, unless the user already moved it (a click); then applies auto view
-    /// and auto select.</summary>
+    /// <summary>Steps the current row by nStep, unless the user clicked a row; then applies auto view and auto select.</summary>
     private static void StepRow(CConRowsView* e, int nStep)
     {
         int nRow = GetCurrentRow(e);
-        if (nRow == e->m_nLastRow || nRow < 0)
+        if (e->m_nClickedRow < 0)
             nRow = Math.Max(0, Math.Min(nRow + nStep, GetLastVisibleNonNewRow(e)));
+        e->m_nClickedRow = -1;
         if (IsValidRow(e, nRow))
         {
             ClearVisibleSelectedRows(e);

@@ -54,7 +54,7 @@ internal unsafe struct CConRowsView
     [FieldOffset(204)] internal CSortInfoArray m_sortInfo;
     [FieldOffset(224)] internal CIntArray m_collapsedColumns;
     [FieldOffset(244)] internal CIntArray m_marks;
-    [FieldOffset(264)] internal int m_nLastRow;
+    [FieldOffset(264)] internal int m_nClickedRow;
     [FieldOffset(272)] internal bool m_bInCommand;
     [FieldOffset(273)] internal bool m_bPreview;
     [FieldOffset(274)] internal bool m_bRefreshLocked;
@@ -71,7 +71,12 @@ internal unsafe struct CConRowsView
         internal void OnGridActionRequested(object sender, HandledEventArgs e) => Module1.OnGridActionRequested(m_p, sender, e);
         internal void OnGridCommitRequested(object sender, HandledEventArgs e) => Module1.OnGridCommitRequested(m_p, sender, e);
         internal void OnUserSortingOnColumn(object sender, UserSortingOnColumnEventArgs e) => Module1.OnUserSortingOnColumn(m_p, sender, e);
-        internal void OnGridCellMouseEvent(object sender, DataGridViewCellMouseEventArgs e) => Module1.OnGridCellMouseEvent(m_p, sender, e);
+        internal void OnGridCellMouseEvent(object sender, DataGridViewCellMouseEventArgs e)
+        {
+            // The row the user clicked is taken as it is by the row command that the click posts.
+            m_p->m_nClickedRow = e.RowIndex;
+            Module1.OnGridCellMouseEvent(m_p, sender, e);
+        }
     }
 }
 

@@ -341,6 +341,15 @@ internal unsafe partial class Module1
     internal static void Main(string[] args)
     {
         s_dataDir = args.Length > 0 ? args[0] : ".";
+        // DATADIR/templates.csv: table,kind (link or label),name
+        string templates = Path.Combine(s_dataDir, "templates.csv");
+        foreach (string[] t in File.Exists(templates) ? File.ReadAllLines(templates).Skip(1).Select(SplitCsv) : new string[0][])
+        {
+            Dictionary<string, List<string>> names = t[1] == "link" ? s_linkTemplates : s_labelTemplates;
+            if (!names.ContainsKey(t[0]))
+                names[t[0]] = new List<string>();
+            names[t[0]].Add(t[2]);
+        }
         s_hostForm = new Form { Text = "Host", Width = 900, Height = 600 };
         s_hostForm.Show();
         acedGetAcadFrame();
@@ -473,6 +482,12 @@ internal unsafe partial class Module1
                 args.Add(new IntPtr(open[k]));
             else if (t == typeof(char*))
                 args.Add(new IntPtr(NewStr(words[w++])));
+            else if (t == typeof(ATL.CStringT*))
+            {
+                int str = (int)@new(4u);
+                *(int*)str = NewStr(words[w++]);
+                args.Add(new IntPtr(str));
+            }
             else if (t.IsPointer)
             {
                 int slot = (int)@new(8u);
