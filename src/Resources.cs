@@ -62,7 +62,7 @@ internal partial class Module1
         [IDD_PROGRESS] = new[] { "progress|44027|", "button|2|Cancel" },
         [IDD_COLUMN_SORT] = new[]
         {
-            "radio|26192|Column name", "combo|26178|", "radio|26177|Ascending", "radio|26179|Descending",
+            "radio|26192|Column name", "combo|26177|", "radio|26178|Ascending", "radio|26179|Descending",
             "radio|26193|Column number", "combo|26180|", "radio|26181|Ascending", "radio|26182|Descending",
             "radio|26194|Column date", "combo|26183|", "radio|26184|Ascending", "radio|26185|Descending",
             "radio|26195|Column time", "combo|26186|", "radio|26187|Ascending", "radio|26188|Descending",

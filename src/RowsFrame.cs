@@ -32,24 +32,26 @@ internal unsafe partial class Module1
         return MakeClass(ref s_classRowsFrame, "CConRowsFrame", 616, &ConRowsFrameGetBaseClass, &ConRowsFrameCreateObject);
     }
 
+    private static nint F(delegate*<CConRowsFrame*, void> pfn) => (nint)pfn;
+
     internal static AFX_MSGMAP* ConRowsFrameGetThisMessageMap()
     {
         return MakeMessageMap(ref s_mapRowsFrame, null,
             OnMessage(1 /* WM_CREATE */, (nint)(delegate*<CConRowsFrame*, tagCREATESTRUCTW*, int>)&ConRowsFrameOnCreate, Sig.ip),
-            OnCommand(ID_TOGGLE_LINK_OPTION, (nint)(delegate*<CConRowsFrame*, void>)&OnToggleLinkOption),
-            OnCommand(ID_TOGGLE_LABEL_OPTION, (nint)(delegate*<CConRowsFrame*, void>)&OnToggleLabelOption),
+            OnCommand(ID_TOGGLE_LINK_OPTION, F(&OnToggleLinkOption)),
+            OnCommand(ID_TOGGLE_LABEL_OPTION, F(&OnToggleLabelOption)),
             OnCommandRange(IDC_LINK_COMBO, IDC_LABEL_COMBO, (nint)(delegate*<CConRowsFrame*, int, void>)&OnRefreshCommand),
             OnMessage(0x0363 /* WM_IDLEUPDATECMDUI */, (nint)(delegate*<CConRowsFrame*, int, void>)&OnRefreshCommand, Sig.vw),
             OnMessage(WM_KICKIDLE, (nint)(delegate*<CConRowsFrame*, uint, int, int>)&OnKickIdle),
             OnMessage(2 /* WM_DESTROY */, (nint)(delegate*<CConRowsFrame*, void>)&ConRowsFrameOnDestroy, Sig.vv),
-            OnCommand(ID_EMPTY, (nint)(delegate*<CConRowsFrame*, void>)&OnEmptyHandler),
-            OnCommand(ID_LINK, (nint)(delegate*<CConRowsFrame*, void>)&CConRowsFrame_OnCBLink),
-            OnCommand(ID_LABEL, (nint)(delegate*<CConRowsFrame*, void>)&CConRowsFrame_OnCBLabel),
-            OnCommand(ID_LINK_AND_LABEL, (nint)(delegate*<CConRowsFrame*, void>)&CConRowsFrame_OnCBLinkAndLabel),
-            OnCommand(ID_SYNCHRONIZE, (nint)(delegate*<CConRowsFrame*, void>)&CConRowsFrame_OnCBSynchronize),
-            OnCommand(ID_RELOAD, (nint)(delegate*<CConRowsFrame*, void>)&CConRowsFrame_OnCBReload),
-            OnCommand(ID_AUTO_VIEW, (nint)(delegate*<CConRowsFrame*, void>)&CConRowsFrame_OnAutoView),
-            OnCommand(ID_AUTO_SELECT, (nint)(delegate*<CConRowsFrame*, void>)&CConRowsFrame_OnAutoSelect));
+            OnCommand(ID_EMPTY, F(&OnEmptyHandler)),
+            OnCommand(ID_LINK, F(&CConRowsFrame_OnCBLink)),
+            OnCommand(ID_LABEL, F(&CConRowsFrame_OnCBLabel)),
+            OnCommand(ID_LINK_AND_LABEL, F(&CConRowsFrame_OnCBLinkAndLabel)),
+            OnCommand(ID_SYNCHRONIZE, F(&CConRowsFrame_OnCBSynchronize)),
+            OnCommand(ID_RELOAD, F(&CConRowsFrame_OnCBReload)),
+            OnCommand(ID_AUTO_VIEW, F(&CConRowsFrame_OnAutoView)),
+            OnCommand(ID_AUTO_SELECT, F(&CConRowsFrame_OnAutoSelect)));
     }
 
     /// <summary>Makes the toolbar and the link and label combos (index 0 the new-entry slot, then the host's

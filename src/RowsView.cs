@@ -120,7 +120,7 @@ internal unsafe partial class Module1
         {
             s_vtblRowsView = MakeVtable((VT.GetRuntimeClass, (nint)(delegate*<CRuntimeClass*>)&CConRowsView_GetRuntimeClass),
                 (VT.GetMessageMap, (nint)(delegate*<CConRowsView*, AFX_MSGMAP*>)&CConRowsView_GetMessageMap),
-                (VT.OnInitialUpdate, (nint)(delegate*<CConRowsView*, void>)&OnInitialUpdate),
+                (VT.OnInitialUpdate, V(&OnInitialUpdate)),
                 (VT.OnUpdate, (nint)(delegate*<CConRowsView*, CView*, int, CObject*, void>)&OnUpdate),
                 (VT.OnDraw, (nint)(delegate*<CWinFormsView*, CDC*, void>)&CWinFormsView_OnDraw),
                 (VT.OnBeginPrinting, (nint)(delegate*<CConRowsView*, CDC*, CPrintInfo*, void>)&OnBeginPrinting),
@@ -141,43 +141,45 @@ internal unsafe partial class Module1
         return MakeClass(ref s_classRowsView, "CConRowsView", 380, &ConRowsViewGetBaseClass, &CConRowsView_CreateObject);
     }
 
+    private static nint V(delegate*<CConRowsView*, void> pfn) => (nint)pfn;
+
     internal static AFX_MSGMAP* CConRowsView__messageMap_get()
     {
         return MakeMessageMap(ref s_mapRowsView, null,
-            OnCommand(ID_COLUMNS_FREEZE, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnUpdateColumnsFreeze),
-            OnCommand(ID_COLUMNS_UNFREEZE, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnUpdateColumnsUnFreeze),
-            OnCommand(ID_COLUMNS_HIDE, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnUpdateColumnsHide),
-            OnCommand(ID_COLUMNS_SHOW_HIDDEN, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnUpdateColumnsShowHidden),
-            OnCommand(ID_ALIGN_LEFT, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnColumnsAlignLeft),
-            OnCommand(ID_ALIGN_RIGHT, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnColumnsAlignRight),
-            OnCommand(ID_ALIGN_CENTER, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnColumnsAlignCenter),
-            OnCommand(ID_ALIGN_DEFAULT, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnColumnsAlignDefault),
-            OnCommand(ID_ADD_ROW, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnAddRow),
-            OnCommand(ID_GOTO_NEW_ROW, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnGotoNewRow),
-            OnCommand(ID_EDIT_COPY, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnEditCopy),
-            OnCommand(ID_EDIT_CUT, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnEditCut),
-            OnCommand(ID_EDIT_PASTE, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnEditPaste),
-            OnCommand(ID_EDIT_CLEAR, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnEditClear),
-            OnCommand(ID_EDIT_EDIT, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnEditEdit),
-            OnCommand(ID_EDIT_SELECT_ALL, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnEditSelectAll),
-            OnCommand(ID_SELECT_COLUMN, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnSelectColumn),
-            OnCommand(ID_LINK, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnLink),
-            OnCommand(ID_LABEL, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnLabel),
-            OnCommand(ID_LINK_AND_LABEL, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnLinkAndLabel),
-            OnCommand(ID_COLLAPSE_EMPTY, (nint)(delegate*<CConRowsView*, void>)&OnCollapseEmptyColumns),
-            OnCommand(ID_COLLAPSE_ALL, (nint)(delegate*<CConRowsView*, void>)&OnCollapseAll),
-            OnCommand(ID_COLLAPSE_ALL_REVERSE, (nint)(delegate*<CConRowsView*, void>)&OnCollapseAllReverse),
-            OnCommand(ID_REPEAT_COLLAPSE, (nint)(delegate*<CConRowsView*, void>)&OnRepeatCollapseCommand),
-            OnCommand(ID_SHOW_ACTIVE_COLUMNS, (nint)(delegate*<CConRowsView*, void>)&OnShowActiveColumns),
-            OnCommand(ID_SHOW_EMPTY_COLUMNS, (nint)(delegate*<CConRowsView*, void>)&OnShowEmptyColumns),
-            OnCommand(ID_SET_LAYOUT, (nint)(delegate*<CConRowsView*, void>)&OnSetDataGridLayout),
-            OnCommand(ID_FILE_PRINT_PREVIEW, (nint)(delegate*<CConRowsView*, void>)&OnFilePrintPreview),
-            OnCommand(ID_ESCAPE, (nint)(delegate*<CConRowsView*, void>)&OnEscape),
-            OnCommand(ID_PREV_ROW, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnPrevRow),
-            OnCommand(ID_NEXT_ROW, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnNextRow),
-            OnCommand(ID_CANCEL_EDIT, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnCancelEdit),
-            OnCommand(ID_GRID_ACTION, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnViewLinkedObjects),
-            OnCommand(ID_SORT, (nint)(delegate*<CConRowsView*, void>)&CConRowsView_OnColumnSort),
+            OnCommand(ID_COLUMNS_FREEZE, V(&CConRowsView_OnUpdateColumnsFreeze)),
+            OnCommand(ID_COLUMNS_UNFREEZE, V(&CConRowsView_OnUpdateColumnsUnFreeze)),
+            OnCommand(ID_COLUMNS_HIDE, V(&CConRowsView_OnUpdateColumnsHide)),
+            OnCommand(ID_COLUMNS_SHOW_HIDDEN, V(&CConRowsView_OnUpdateColumnsShowHidden)),
+            OnCommand(ID_ALIGN_LEFT, V(&CConRowsView_OnColumnsAlignLeft)),
+            OnCommand(ID_ALIGN_RIGHT, V(&CConRowsView_OnColumnsAlignRight)),
+            OnCommand(ID_ALIGN_CENTER, V(&CConRowsView_OnColumnsAlignCenter)),
+            OnCommand(ID_ALIGN_DEFAULT, V(&CConRowsView_OnColumnsAlignDefault)),
+            OnCommand(ID_ADD_ROW, V(&CConRowsView_OnAddRow)),
+            OnCommand(ID_GOTO_NEW_ROW, V(&CConRowsView_OnGotoNewRow)),
+            OnCommand(ID_EDIT_COPY, V(&CConRowsView_OnEditCopy)),
+            OnCommand(ID_EDIT_CUT, V(&CConRowsView_OnEditCut)),
+            OnCommand(ID_EDIT_PASTE, V(&CConRowsView_OnEditPaste)),
+            OnCommand(ID_EDIT_CLEAR, V(&CConRowsView_OnEditClear)),
+            OnCommand(ID_EDIT_EDIT, V(&CConRowsView_OnEditEdit)),
+            OnCommand(ID_EDIT_SELECT_ALL, V(&CConRowsView_OnEditSelectAll)),
+            OnCommand(ID_SELECT_COLUMN, V(&CConRowsView_OnSelectColumn)),
+            OnCommand(ID_LINK, V(&CConRowsView_OnLink)),
+            OnCommand(ID_LABEL, V(&CConRowsView_OnLabel)),
+            OnCommand(ID_LINK_AND_LABEL, V(&CConRowsView_OnLinkAndLabel)),
+            OnCommand(ID_COLLAPSE_EMPTY, V(&OnCollapseEmptyColumns)),
+            OnCommand(ID_COLLAPSE_ALL, V(&OnCollapseAll)),
+            OnCommand(ID_COLLAPSE_ALL_REVERSE, V(&OnCollapseAllReverse)),
+            OnCommand(ID_REPEAT_COLLAPSE, V(&OnRepeatCollapseCommand)),
+            OnCommand(ID_SHOW_ACTIVE_COLUMNS, V(&OnShowActiveColumns)),
+            OnCommand(ID_SHOW_EMPTY_COLUMNS, V(&OnShowEmptyColumns)),
+            OnCommand(ID_SET_LAYOUT, V(&OnSetDataGridLayout)),
+            OnCommand(ID_FILE_PRINT_PREVIEW, V(&OnFilePrintPreview)),
+            OnCommand(ID_ESCAPE, V(&OnEscape)),
+            OnCommand(ID_PREV_ROW, V(&CConRowsView_OnPrevRow)),
+            OnCommand(ID_NEXT_ROW, V(&CConRowsView_OnNextRow)),
+            OnCommand(ID_CANCEL_EDIT, V(&CConRowsView_OnCancelEdit)),
+            OnCommand(ID_GRID_ACTION, V(&CConRowsView_OnViewLinkedObjects)),
+            OnCommand(ID_SORT, V(&CConRowsView_OnColumnSort)),
             OnMessage(WM_SORT_COLUMN, (nint)(delegate*<CConRowsView*, uint, int, int>)&CConRowsView_OnSortColumn));
     }
 
@@ -563,8 +565,21 @@ internal unsafe partial class Module1
         foreach (DataGridViewColumn column in grid.Columns)
             column.Visible = columns.Contains(column);
         for (int i = 0; i < columns.Count; i++)
-            columns[i].DisplayIndex = i;
+            for (int k = 0; k < 2 * grid.ColumnCount && columns[i].DisplayIndex > i; k++)
+                MoveColumnLeft(grid, columns[i]);
         return true;
+    }
+
+    /// <summary>Moves the column one place left: Mono's setter lands a column moved left one place short, so there
+    /// the column on its left is moved right instead.</summary>
+    private static void MoveColumnLeft(ConDataGridView grid, DataGridViewColumn column)
+    {
+        int p = column.DisplayIndex;
+        column.DisplayIndex = p - 1;
+        if (column.DisplayIndex == p)
+            grid.Columns.Cast<DataGridViewColumn>().First(c => c.DisplayIndex == p - 1).DisplayIndex = Math.Min(p + 1, grid.ColumnCount - 1);
+        if (column.DisplayIndex == p && p > 1)
+            column.DisplayIndex = p - 2;
     }
 
     /// <summary>SetColumns, then sorts the records by the collation ("A DESC,B").</summary>

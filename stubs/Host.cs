@@ -457,7 +457,8 @@ internal unsafe partial class Module1
             case "bar": return *(int*)((byte*)bar + 32);
             case "frame": return *(int*)((byte*)bar->m_pRowsFrame + 32);
             case "dlg": return *(int*)((byte*)s_dialog + 32);
-            default: return *(int*)((byte*)bar->m_pRowsView + 32);
+            case "view": return *(int*)((byte*)bar->m_pRowsView + 32);
+            default: return int.Parse(name);
         }
     }
 
@@ -514,7 +515,7 @@ internal unsafe partial class Module1
         if (grid != null)
         {
             foreach (DataGridViewColumn c in grid.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex))
-                Console.WriteLine("column " + c.Index + " " + c.HeaderText + " width=" + c.Width + (c.Visible ? "" : " hidden")
+                Console.WriteLine("column " + c.Index + " " + c.HeaderText + " at " + c.DisplayIndex + " width=" + c.Width + (c.Visible ? "" : " hidden")
                     + (c.Frozen ? " frozen" : "") + " align=" + c.DefaultCellStyle.Alignment + (c.Selected ? " selected" : "")
                     + (c.HeaderCell.SortGlyphDirection != SortOrder.None ? " sort=" + c.HeaderCell.SortGlyphDirection : ""));
             foreach (DataGridViewRow r in grid.Rows)

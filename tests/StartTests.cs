@@ -11,7 +11,7 @@ public unsafe class StartTests
             System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Windows.Forms.DataGridViewColumn>(TestHost.Grid.Columns), c => c.HeaderText)));
         Assert.Equal(5, TestHost.Grid.RowCount);
         Assert.True(TestHost.Grid.Rows[4].IsNewRow);
-        Assert.Equal("P3,Washer,40,x", TestHost.Row(2));
+        Assert.Equal("P3,Washer,40,", TestHost.Row(2));
         Assert.Equal("PARTS", Module1.FindWnd(*(int*)((byte*)bar + 32)).text);
         Assert.True(Module1.CConDataView_Requery(bar, false));
         Assert.Equal(5, TestHost.Grid.RowCount);

@@ -33,7 +33,7 @@ internal static unsafe class TestHost
             throw new Exception(error.Message, error);
     }
 
-    internal const string Parts = "PartNo,Name,Qty,Note\nP1,Bolt,12,\nP2,Nut,5,\nP3,Washer,40,x\nP4,Gear,5,\n";
+    internal const string Parts = "PartNo,Name,Qty,Note\nP1,Bolt,12,\nP2,Nut,5,\nP3,Washer,40,\nP4,Gear,5,\n";
 
     /// <summary>Writes TABLE.csv to a new data folder, loads the plug-in once and opens a data view on it.</summary>
     internal static CConDataView* Open(string csv = Parts, bool readOnly = false, string table = "PARTS")
@@ -55,9 +55,9 @@ internal static unsafe class TestHost
         return Module1.CConDataViewManager_m_pView;
     }
 
-    internal static CConRowsView* View => Module1.CConDataViewManager_m_pView->m_pRowsView;
+    internal static CConRowsView* RowsView => Module1.CConDataViewManager_m_pView->m_pRowsView;
     internal static CConRowsFrame* Frame => Module1.CConDataViewManager_m_pView->m_pRowsFrame;
-    internal static ConDataGridView Grid => Module1.CConRowsView_DataGridView(View);
+    internal static ConDataGridView Grid => Module1.CConRowsView_DataGridView(RowsView);
     internal static string TableFile => File.ReadAllText(Path.Combine(Module1.s_dataDir, "PARTS.csv"));
 
     internal static void Pump()
@@ -70,7 +70,7 @@ internal static unsafe class TestHost
     /// <summary>WM_COMMAND to the view (or the frame or bar window given), as a button or menu click.</summary>
     internal static int Cmd(uint id, void* wnd = null)
     {
-        int result = Module1.SendMessageW(*(int*)((byte*)(wnd == null ? View : wnd) + 32), 273u, id, 0);
+        int result = Module1.SendMessageW(*(int*)((byte*)(wnd == null ? RowsView : wnd) + 32), 273u, id, 0);
         Pump();
         return result;
     }
