@@ -2,6 +2,7 @@
 // kept in the arena (stubs/Crt.cs) with the layouts the plug-in reads.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.VisualC.MFC;
@@ -675,8 +676,8 @@ internal unsafe partial class Module1
 
     internal static uint ToolBarGetItemID(CToolBar* toolBar, int nIndex)
     {
-        Wnd w = FindWnd(*(int*)((byte*)toolBar + 32));
-        return w == null || nIndex >= w.items.Count ? 0u : uint.Parse(w.items[nIndex].Split('|')[1]);
+        Wnd button = Children(*(int*)((byte*)toolBar + 32)).ElementAtOrDefault(nIndex);
+        return button == null ? 0u : (uint)button.id;
     }
 
     // ---- Menus
