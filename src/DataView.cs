@@ -37,6 +37,9 @@ internal unsafe partial class Module1
         }
         else if (msg == 2 /* kUnloadAppMsg */)
         {
+            if (CConDataViewManager_m_pView != null)
+                DestroyWindow(*(int*)((byte*)CConDataViewManager_m_pView + 32));
+            CConDataViewManager_m_pView = null;
             HostRemoveReactor(s_pLinkReactor);
             HostRemoveReactor(s_pLabelReactor);
             CDataViewEditorReactor_Destructor(s_pEditorReactor);
@@ -66,7 +69,6 @@ internal unsafe partial class Module1
 
         CConDataView* pView = CConDataView_ctor((CConDataView*)@new((uint)sizeof(CConDataView)));
         CWnd_Create(pView, "bar", "", 0xF000u /* CBRS_ALIGN_ANY */, *(int*)((byte*)acedGetAcadFrame() + 32), (int)IDC_DATA_VIEW);
-        CAdUiDockControlBar_DockControlBar((CAdUiDockControlBar*)pView);
 
         CRuntimeClass* pFrameClass = ConRowsFrameGetThisClass();
         var pFrame = (CConRowsFrame*)((delegate*<CObject*>)pFrameClass->m_pfnCreateObject)();
@@ -85,6 +87,7 @@ internal unsafe partial class Module1
         pView->m_pRowsView = pRowsView;
         pView->m_pDataViewDatabase = GetWorkingDatabase(acdbHostApplicationServices());
         CConDataViewManager_m_pView = pView;
+        CAdUiDockControlBar_DockControlBar((CAdUiDockControlBar*)pView);
 
         var pPath = (CAsePath*)@new((uint)sizeof(CAsePath));
         pPath->m_strTable = NewStr(new string(szTable));

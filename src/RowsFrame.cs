@@ -254,8 +254,9 @@ internal unsafe partial class Module1
                 s_links.Add(new HostLink { kind = "link", objectId = id, table = TableName(view), key = key, template = Str(strTemplate) });
             if (bLabel)
             {
-                int label = HostAddObject();
-                s_links.Add(new HostLink { kind = "label", objectId = label, table = TableName(view), key = key, template = Str(strLabel), text = LabelText(view, key) });
+                AcDbObjectId label;
+                AcDbObjectId_AcDbObjectId(&label)->m_id = HostAddObject();
+                s_links.Add(new HostLink { kind = "label", objectId = label.m_id, table = TableName(view), key = key, template = Str(strLabel), text = LabelText(view, key) });
             }
         }
         SetStr(&strTemplate, null);

@@ -187,6 +187,11 @@ internal unsafe partial class Module1
         nint pfn = Slot(bar, VT.OnBarStyleChange);
         if (pfn != 0)
             ((delegate*<void*, uint, uint, void>)pfn)(bar, oldStyle, bar->m_dwStyle);
+        // The host lays the bar out in its new place.
+        var rect = new CRect { rect = new tagRECT { right = floating ? 400 : 900, bottom = 310 } };
+        pfn = Slot(bar, VT.OnGetDockingMetric);
+        if (pfn != 0)
+            ((delegate*<void*, CRect*, int, int, void>)pfn)(bar, &rect, floating ? 1 : 0, 0);
     }
 
     internal static void AcUiDialogDoDataExchange(CAcUiDialog* dlg, CDataExchange* pDX)

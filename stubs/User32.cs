@@ -83,13 +83,17 @@ internal unsafe partial class Module1
         return 1;
     }
 
-    /// <summary>Delivers the posted messages, those posted meanwhile included.</summary>
+    /// <summary>Delivers the posted messages, those posted meanwhile included, unless the window's PreTranslateMessage
+    /// takes them.</summary>
     internal static void PumpPostedMessages()
     {
         while (s_posted.Count > 0)
         {
             tagMSG m = s_posted.Dequeue();
-            SendMessageW(m.hwnd, m.message, m.wParam, m.lParam);
+            Wnd w = FindWnd(m.hwnd);
+            nint pfn = w == null ? 0 : Slot((void*)w.owner, VT.PreTranslateMessage);
+            if (pfn == 0 || ((delegate*<void*, tagMSG*, int>)pfn)((void*)w.owner, &m) == 0)
+                SendMessageW(m.hwnd, m.message, m.wParam, m.lParam);
         }
     }
 
