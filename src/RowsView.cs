@@ -310,7 +310,8 @@ internal unsafe partial class Module1
             SetStr(&value, grid.Rows[nRecord].Cells[i].Value?.ToString());
             CRowDataCache_SetFieldValue(cache, i, (ATL.CStringT*)&value);
         }
-        bool bOk = CConRowsView_IsEditable(e);
+        // A new row that the user left empty makes no record.
+        bool bOk = CConRowsView_IsEditable(e) && !(bNew && grid.Rows[nRecord].Cells.Cast<DataGridViewCell>().All(c => $"{c.Value}" == ""));
         if (bOk)
         {
             DataRow row = bNew ? table.NewRow() : table.Rows[nRecord];

@@ -7,180 +7,77 @@ using System.Windows.Forms;
 
 namespace ConDataGrid
 {
-    /// <summary>The product's grid view.</summary>
     public class ConDataGridView : DataGridView
     {
-        private static string s_clipboardText;
+        private DataGridViewRow m_snapRow;
+        private object[] m_snap;
+        private bool m_snapNew;
+        private int m_targetRow = -1, m_height, m_perPage;
+        private float m_scale;
+        private List<int> m_rows;
 
-        private DataGridViewRow m_snapshotRow;
-        private object[] m_snapshot;
-        private bool m_snapshotNew;
-        private int m_commitRow = -1;
-        private int m_targetRow = -1;
-
-        private List<DataGridViewColumn> m_printColumns;
-        private List<int> m_printRows;
-        private float[] m_printWidths;
-        private int m_printRowHeight;
-        private int m_printRowsPerPage;
-
-        public event HandledEventHandler ActionRequested;
-        public event HandledEventHandler CommitRequested;
+        public event HandledEventHandler ActionRequested, CommitRequested;
         public event EventHandler<UserSortingOnColumnEventArgs> UserSortingOnColumn;
 
-        public ConDataGridView()
-        {
-            AllowUserToAddRows = false;
-            AllowUserToDeleteRows = false;
-            MultiSelect = true;
-            SelectionMode = DataGridViewSelectionMode.RowHeaderSelect;
-        }
+        public ConDataGridView() => AllowUserToAddRows = AllowUserToDeleteRows = false;
 
-        public int FirstVisibleColumn
-        {
-            get
-            {
-                List<DataGridViewColumn> columns = VisibleColumns();
-                return columns.Count > 0 ? columns[0].Index : -1;
-            }
-        }
+        public int FirstVisibleColumn => VisibleColumns().FirstOrDefault()?.Index ?? -1;
 
-        public int FirstDisplaySelectedColumnIndex
-        {
-            get
-            {
-                HashSet<int> selected = SelectedColumnIndexes();
-                foreach (DataGridViewColumn column in VisibleColumns())
-                {
-                    if (selected.Contains(column.Index))
-                        return column.Index;
-                }
-                return -1;
-            }
-        }
+        public int FirstDisplaySelectedColumnIndex => VisibleColumns().Intersect(AllSelectedColumns()).FirstOrDefault()?.Index ?? -1;
 
-        public int CommitRowIndex
-        {
-            get { return m_commitRow; }
-        }
+        public int CommitRowIndex { get; private set; } = -1;
 
-        public bool IsPrintInit { get; private set; }
+        public bool IsPrintInit => NumPages > 0;
 
         public int NumPages { get; private set; }
 
         public bool SetCurrentCellAndKeepSelection(int col, int row, bool keep)
         {
-            if (col < 0 || col >= ColumnCount || row < 0 || row >= RowCount || !Columns[col].Visible || !Rows[row].Visible)
+            if (!this[col, row].Visible)
                 return false;
-            Action restore = keep ? SaveSelection() : null;
-            bool moved;
-            try
-            {
-                CurrentCell = this[col, row];
-                moved = CurrentCellAddress.X == col && CurrentCellAddress.Y == row;
-            }
-            catch (InvalidOperationException)
-            {
-                moved = false;
-            }
-            if (restore != null)
-                restore();
-            return moved;
+            Action restore = keep ? SaveSelection() : () => { };
+            CurrentCell = this[col, row];
+            restore();
+            return CurrentCell == this[col, row];
         }
 
         public void SelectRange(int start, int end, bool select)
         {
-            if (SelectionMode != DataGridViewSelectionMode.RowHeaderSelect && SelectionMode != DataGridViewSelectionMode.FullRowSelect)
-            {
-                // Mono keeps the old mode's selection across the switch.
-                ClearSelection();
-                SelectionMode = DataGridViewSelectionMode.RowHeaderSelect;
-            }
-            int last = Math.Min(Math.Max(start, end), RowCount - 1);
-            for (int i = Math.Max(Math.Min(start, end), 0); i <= last; i++)
+            SwitchMode(DataGridViewSelectionMode.RowHeaderSelect);
+            foreach (int i in Span(new[] { start, end }))
                 Rows[i].Selected = select;
         }
 
         public void SelectColumns(IEnumerable<int> columns)
         {
-            if (SelectionMode != DataGridViewSelectionMode.ColumnHeaderSelect && SelectionMode != DataGridViewSelectionMode.FullColumnSelect)
-            {
-                foreach (DataGridViewColumn column in Columns)
-                {
-                    if (column.SortMode == DataGridViewColumnSortMode.Automatic)
-                        column.SortMode = DataGridViewColumnSortMode.Programmatic;
-                }
-                ClearSelection();
-                SelectionMode = DataGridViewSelectionMode.ColumnHeaderSelect;
-            }
+            SwitchMode(DataGridViewSelectionMode.ColumnHeaderSelect);
             foreach (int i in columns)
-            {
-                if (i >= 0 && i < ColumnCount)
-                    Columns[i].Selected = true;
-            }
+                Columns[i].Selected = true;
         }
 
         public void ValidateCurrentRow()
         {
-            if (CurrentCell == null || (IsCurrentCellInEditMode && !EndEdit()))
-                return;
-            int row = CurrentCellAddress.Y;
-            if (IsRowChanged(row))
-                RaiseCommit(row);
+            if (EndEditing())
+                CommitIfChanged(CurrentCellAddress.Y);
         }
 
-        public void OnFreezeColumns()
-        {
-            // The columns left of a frozen one are frozen too (Mono does not do it by itself).
-            HashSet<int> selected = SelectedColumnIndexes();
-            if (selected.Count == 0)
-                return;
-            int last = selected.Max(i => Columns[i].DisplayIndex);
-            foreach (DataGridViewColumn column in Columns)
-            {
-                if (column.DisplayIndex <= last)
-                    column.Frozen = true;
-            }
-        }
+        public void OnFreezeColumns() => Freeze(true);
 
-        public void OnUnFreezeColumns()
-        {
-            HashSet<int> selected = SelectedColumnIndexes();
-            if (selected.Count == 0)
-                return;
-            int first = selected.Min(i => Columns[i].DisplayIndex);
-            foreach (DataGridViewColumn column in Columns)
-            {
-                if (column.DisplayIndex >= first)
-                    column.Frozen = false;
-            }
-        }
+        public void OnUnFreezeColumns() => Freeze(false);
 
         public void OnEditCopy()
         {
-            List<DataGridViewColumn> columns = VisibleColumns();
-            List<DataGridViewCell> cells = SelectedCells.Cast<DataGridViewCell>().Where(c => c.OwningColumn.Visible && c.OwningRow.Visible).ToList();
+            var all = VisibleColumns();
+            var cells = new HashSet<DataGridViewCell>(SelectedCells.Cast<DataGridViewCell>().Where(c => c.Visible));
             if (cells.Count == 0)
                 return;
-            HashSet<Point> selected = new HashSet<Point>(cells.Select(c => new Point(c.ColumnIndex, c.RowIndex)));
-            int left = cells.Min(c => columns.IndexOf(c.OwningColumn));
-            int right = cells.Max(c => columns.IndexOf(c.OwningColumn));
-            int top = cells.Min(c => c.RowIndex);
-            int bottom = cells.Max(c => c.RowIndex);
-            List<string> lines = new List<string>();
-            for (int row = top; row <= bottom; row++)
-            {
-                if ((Rows.GetRowState(row) & DataGridViewElementStates.Visible) == 0)
-                    continue;
-                string[] fields = new string[right - left + 1];
-                for (int i = left; i <= right; i++)
-                {
-                    int col = columns[i].Index;
-                    fields[i - left] = selected.Contains(new Point(col, row)) ? Convert.ToString(this[col, row].Value) : string.Empty;
-                }
-                lines.Add(string.Join("\t", fields));
-            }
-            SetClipboardText(string.Join("\r\n", lines));
+            var cols = Span(cells.Select(c => all.IndexOf(c.OwningColumn))).Select(i => all[i]).ToList();
+            string text = string.Join("\r\n", Span(cells.Select(c => c.RowIndex)).Where(r => Rows[r].Visible)
+                .Select(r => string.Join("\t", cols.Select(c => this[c.Index, r]).Select(c => cells.Contains(c) ? $"{c.Value}" : ""))));
+            if (text.Length == 0)
+                Clipboard.Clear();
+            else
+                Clipboard.SetText(text);
         }
 
         public void OnEditCut()
@@ -191,118 +88,58 @@ namespace ConDataGrid
 
         public void OnEditPaste()
         {
-            if (ReadOnly || CurrentCell == null || (IsCurrentCellInEditMode && !EndEdit()))
+            string text = Clipboard.GetText().Replace("\r\n", "\n").Replace('\r', '\n');
+            if (text.Length == 0 || !EndEditing())
                 return;
-            string text = GetClipboardText();
-            if (string.IsNullOrEmpty(text))
-                return;
-            string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
-            int lineCount = lines.Length > 1 && lines[lines.Length - 1].Length == 0 ? lines.Length - 1 : lines.Length;
-            List<DataGridViewColumn> columns = VisibleColumns();
-            int first = columns.IndexOf(CurrentCell.OwningColumn);
-            SortedDictionary<int, Dictionary<int, object>> changes = new SortedDictionary<int, Dictionary<int, object>>();
-            int row = CurrentCellAddress.Y;
-            for (int line = 0; line < lineCount && row < RowCount; row++)
-            {
-                if (!Rows[row].Visible)
-                    continue;
-                string[] fields = lines[line++].Split('\t');
-                for (int i = 0; i < fields.Length && first + i < columns.Count; i++)
-                    AddChange(changes, this[columns[first + i].Index, row], fields[i]);
-            }
-            CommitChanges(changes);
+            var cols = VisibleColumns().SkipWhile(c => c != CurrentCell?.OwningColumn).ToList();
+            CommitChanges(Rows.Cast<DataGridViewRow>().Skip(CurrentCellAddress.Y).Where(r => r.Visible)
+                .Zip((text.EndsWith("\n") ? text.Remove(text.Length - 1) : text).Split('\n'), (r, line) => line.Split('\t').Zip(cols, (f, c) => (r.Cells[c.Index], (object)f)))
+                .SelectMany(p => p));
         }
 
         public void OnEditClear()
         {
-            if (ReadOnly || (IsCurrentCellInEditMode && !EndEdit()))
-                return;
-            SortedDictionary<int, Dictionary<int, object>> changes = new SortedDictionary<int, Dictionary<int, object>>();
-            foreach (DataGridViewCell cell in SelectedCells)
-            {
-                if (cell.OwningColumn.Visible && cell.OwningRow.Visible)
-                    AddChange(changes, cell, null);
-            }
-            CommitChanges(changes);
+            if (EndEditing())
+                CommitChanges(SelectedCells.Cast<DataGridViewCell>().Where(c => c.Visible).Select(c => (c, (object)null)));
         }
 
-        public void OnEditEdit()
-        {
-            if (CurrentCell != null)
-                BeginEdit(true);
-        }
+        public void OnEditEdit() => BeginEdit(true);
 
         public void InitPrint(Graphics g, Rectangle rect)
         {
-            m_printColumns = VisibleColumns();
-            m_printRows = new List<int>();
-            for (int i = 0; i < RowCount; i++)
-            {
-                if ((Rows.GetRowState(i) & DataGridViewElementStates.Visible) != 0 && i != NewRowIndex)
-                    m_printRows.Add(i);
-            }
-            float scale = g.DpiX / 96f;
-            float total = m_printColumns.Sum(c => c.Width) * scale;
-            if (total > rect.Width)
-                scale *= rect.Width / total;
-            m_printWidths = m_printColumns.Select(c => c.Width * scale).ToArray();
-            m_printRowHeight = (int)Math.Ceiling(g.MeasureString("Ag", Font).Height) + 4;
-            m_printRowsPerPage = Math.Max(1, rect.Height / m_printRowHeight - 1);
-            NumPages = Math.Max(1, (m_printRows.Count + m_printRowsPerPage - 1) / m_printRowsPerPage);
-            IsPrintInit = true;
+            m_rows = Enumerable.Range(0, RowCount).Where(i => Rows[i].Visible && i != NewRowIndex).ToList();
+            m_scale = Math.Min(g.DpiX / 96f, rect.Width / (float)VisibleColumns().Sum(c => c.Width));
+            m_height = (int)Math.Ceiling(g.MeasureString("Ag", Font).Height) + 4;
+            m_perPage = Math.Max(1, rect.Height / m_height - 1);
+            NumPages = Math.Max(1, (m_rows.Count + m_perPage - 1) / m_perPage);
         }
 
         public bool DrawPage(Graphics g, Rectangle rect, int page, bool preview)
         {
-            if (!IsPrintInit || page < 1 || page > NumPages)
+            if (page < 1 || page > NumPages)
                 return false;
-            using (StringFormat format = new StringFormat(StringFormatFlags.NoWrap))
-            using (Font headerFont = new Font(Font, FontStyle.Bold))
+            var rows = m_rows.Skip((page - 1) * m_perPage).Take(m_perPage).ToList();
+            using var format = new StringFormat(StringFormatFlags.NoWrap) { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
+            using var bold = new Font(Font, FontStyle.Bold);
+            for (int r = -1; r < rows.Count; r++)
             {
-                format.LineAlignment = StringAlignment.Center;
-                format.Trimming = StringTrimming.EllipsisCharacter;
-                float x = rect.Left;
-                for (int i = 0; i < m_printColumns.Count; i++)
+                var cell = new RectangleF(rect.Left, rect.Top + (r + 1) * m_height, 0, m_height);
+                foreach (var c in VisibleColumns())
                 {
-                    RectangleF cell = new RectangleF(x, rect.Top, m_printWidths[i], m_printRowHeight);
-                    g.FillRectangle(Brushes.LightGray, cell);
-                    g.DrawRectangle(Pens.Black, cell.X, cell.Y, cell.Width, cell.Height);
-                    format.Alignment = StringAlignment.Near;
-                    g.DrawString(m_printColumns[i].HeaderText, headerFont, Brushes.Black, RectangleF.Inflate(cell, -2, 0), format);
-                    x += m_printWidths[i];
-                }
-                int first = (page - 1) * m_printRowsPerPage;
-                int last = Math.Min(first + m_printRowsPerPage, m_printRows.Count);
-                for (int r = first; r < last; r++)
-                {
-                    int row = m_printRows[r];
-                    float y = rect.Top + (r - first + 1) * m_printRowHeight;
-                    x = rect.Left;
-                    for (int i = 0; i < m_printColumns.Count; i++)
-                    {
-                        RectangleF cell = new RectangleF(x, y, m_printWidths[i], m_printRowHeight);
-                        g.DrawRectangle(Pens.Black, cell.X, cell.Y, cell.Width, cell.Height);
-                        int col = m_printColumns[i].Index;
-                        if (row < RowCount && col < ColumnCount && m_printColumns[i].DataGridView == this)
-                        {
-                            format.Alignment = TextAlignment(m_printColumns[i].InheritedStyle.Alignment);
-                            g.DrawString(Convert.ToString(this[col, row].FormattedValue), Font, Brushes.Black, RectangleF.Inflate(cell, -2, 0), format);
-                        }
-                        x += m_printWidths[i];
-                    }
+                    cell.Width = c.Width * m_scale;
+                    int a = r < 0 ? 1 : (int)c.InheritedStyle.Alignment;
+                    format.Alignment = (StringAlignment)(((a | a >> 4 | a >> 8) & 7) / 2);
+                    if (r < 0)
+                        g.FillRectangle(Brushes.LightGray, cell);
+                    g.DrawRectangles(Pens.Black, new[] { cell });
+                    g.DrawString(r < 0 ? c.HeaderText : $"{this[c.Index, rows[r]].FormattedValue}", r < 0 ? bold : Font, Brushes.Black, RectangleF.Inflate(cell, -2, 0), format);
+                    cell.X += cell.Width;
                 }
             }
             return true;
         }
 
-        public void TermPrint()
-        {
-            IsPrintInit = false;
-            NumPages = 0;
-            m_printColumns = null;
-            m_printRows = null;
-            m_printWidths = null;
-        }
+        public void TermPrint() => NumPages = 0;
 
         protected override void OnColumnAdded(DataGridViewColumnEventArgs e)
         {
@@ -310,40 +147,24 @@ namespace ConDataGrid
             base.OnColumnAdded(e);
         }
 
-        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
-        {
-            if (keyData == Keys.Enter && !IsCurrentCellInEditMode && RaiseAction())
-                return true;
-            return base.ProcessCmdKey(ref msg, keyData);
-        }
+        protected override bool ProcessCmdKey(ref Message msg, Keys keys) => keys == Keys.Enter && !IsCurrentCellInEditMode && Raise(ActionRequested) || base.ProcessCmdKey(ref msg, keys);
 
         protected override void OnMouseDoubleClick(MouseEventArgs e)
         {
             base.OnMouseDoubleClick(e);
-            // Hit-tested here: Mono raises no cell or row header double-click for row headers.
-            HitTestInfo hit = HitTest(e.X, e.Y);
-            if (e.Button == MouseButtons.Left && hit.Type == DataGridViewHitTestType.RowHeader && hit.RowIndex >= 0)
-                RaiseAction();
+            // Mono raises no row header double-click.
+            if (e.Button == MouseButtons.Left && HitTest(e.X, e.Y).Type == DataGridViewHitTestType.RowHeader)
+                Raise(ActionRequested);
         }
 
         protected override void OnColumnHeaderMouseClick(DataGridViewCellMouseEventArgs e)
         {
             base.OnColumnHeaderMouseClick(e);
-            if (e.Button != MouseButtons.Left || e.ColumnIndex < 0 || e.ColumnIndex >= ColumnCount)
-                return;
-            DataGridViewColumn sorted = Columns[e.ColumnIndex];
-            SortOrder order = sorted.HeaderCell.SortGlyphDirection == SortOrder.Ascending ? SortOrder.Descending : SortOrder.Ascending;
-            UserSortingOnColumnEventArgs args = new UserSortingOnColumnEventArgs(e.ColumnIndex, order);
-            UserSortingOnColumn?.Invoke(this, args);
-            if (!args.Handled)
-                return;
-            foreach (DataGridViewColumn column in Columns)
-            {
-                if (column != sorted)
-                    column.HeaderCell.SortGlyphDirection = SortOrder.None;
-                else if (column.SortMode != DataGridViewColumnSortMode.NotSortable)
-                    column.HeaderCell.SortGlyphDirection = order;
-            }
+            var args = new UserSortingOnColumnEventArgs(e.ColumnIndex, Columns[e.ColumnIndex].HeaderCell.SortGlyphDirection == SortOrder.Ascending ? SortOrder.Descending : SortOrder.Ascending);
+            if (e.Button == MouseButtons.Left)
+                UserSortingOnColumn?.Invoke(this, args);
+            for (int i = 0; args.Handled && i < ColumnCount; i++)
+                Columns[i].HeaderCell.SortGlyphDirection = i == e.ColumnIndex ? args.SortOrder : SortOrder.None;
         }
 
         protected override void OnCellBeginEdit(DataGridViewCellCancelEventArgs e)
@@ -353,107 +174,73 @@ namespace ConDataGrid
                 TakeSnapshot(e.RowIndex);
         }
 
-        protected override void OnRowValidating(DataGridViewCellCancelEventArgs e)
+        protected override bool SetCurrentCellAddressCore(int col, int row, bool anchor, bool validate, bool mouse)
         {
-            base.OnRowValidating(e);
-            if (!e.Cancel && IsRowChanged(e.RowIndex))
-                RaiseCommit(e.RowIndex);
-        }
-
-        protected override bool SetCurrentCellAddressCore(int columnIndex, int rowIndex, bool setAnchorCellAddress, bool validateCurrentCell, bool throughMouseClick)
-        {
-            int targetRow = m_targetRow;
-            m_targetRow = rowIndex;
-            try
-            {
-                return base.SetCurrentCellAddressCore(columnIndex, rowIndex, setAnchorCellAddress, validateCurrentCell, throughMouseClick);
-            }
-            finally
-            {
-                m_targetRow = targetRow;
-            }
+            int target = m_targetRow;
+            m_targetRow = row;
+            bool moved = base.SetCurrentCellAddressCore(col, row, anchor, validate, mouse);
+            m_targetRow = target;
+            return moved;
         }
 
         protected override void OnRowLeave(DataGridViewCellEventArgs e)
         {
             base.OnRowLeave(e);
-            // Mono never raises RowValidating (and raises RowLeave for moves within the row), so a
-            // row left with its edit already ended is committed here.
-            if (m_targetRow != e.RowIndex && !IsCurrentCellInEditMode && IsRowChanged(e.RowIndex))
-                RaiseCommit(e.RowIndex);
+            // Mono raises no RowValidating.
+            if (m_targetRow != e.RowIndex && !IsCurrentCellInEditMode)
+                CommitIfChanged(e.RowIndex);
         }
 
-        protected override void OnRowEnter(DataGridViewCellEventArgs e)
+        private static IEnumerable<int> Span(IEnumerable<int> v) => Enumerable.Range(v.Min(), v.Max() - v.Min() + 1);
+
+        private List<DataGridViewColumn> VisibleColumns() => Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToList();
+
+        private IEnumerable<DataGridViewColumn> AllSelectedColumns() => SelectedColumns.Cast<DataGridViewColumn>().Union(SelectedCells.Cast<DataGridViewCell>().Select(c => c.OwningColumn));
+
+        private void SwitchMode(DataGridViewSelectionMode mode)
         {
-            base.OnRowEnter(e);
-            if (m_snapshotRow != null && (e.RowIndex < 0 || e.RowIndex >= RowCount || Rows[e.RowIndex] != m_snapshotRow))
+            if (SelectionMode != mode)
             {
-                m_snapshotRow = null;
-                m_snapshot = null;
+                // Mono keeps the old mode's selection across the switch.
+                ClearSelection();
+                SelectionMode = mode;
             }
         }
 
-        private List<DataGridViewColumn> VisibleColumns()
-        {
-            return Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToList();
-        }
+        private bool EndEditing() => !IsCurrentCellInEditMode || EndEdit();
 
-        private HashSet<int> SelectedColumnIndexes()
+        private void Freeze(bool on)
         {
-            HashSet<int> selected = new HashSet<int>(Columns.Cast<DataGridViewColumn>().Where(c => c.Selected).Select(c => c.Index));
-            foreach (DataGridViewCell cell in SelectedCells)
-                selected.Add(cell.ColumnIndex);
-            return selected;
+            var selected = AllSelectedColumns().Select(c => c.DisplayIndex).ToList();
+            Columns.Cast<DataGridViewColumn>().Where(c => selected.Any(d => on ? c.DisplayIndex <= d : c.DisplayIndex >= d)).ToList().ForEach(c => c.Frozen = on);
         }
 
         private Action SaveSelection()
         {
-            List<DataGridViewRow> rows = SelectedRows.Cast<DataGridViewRow>().ToList();
-            List<DataGridViewColumn> columns = SelectedColumns.Cast<DataGridViewColumn>().ToList();
-            List<DataGridViewCell> cells = SelectedCells.Cast<DataGridViewCell>().Where(c => !c.OwningRow.Selected && !c.OwningColumn.Selected).ToList();
+            var bands = SelectedRows.Cast<DataGridViewBand>().Concat(SelectedColumns.Cast<DataGridViewBand>()).ToList();
+            var cells = SelectedCells.Cast<DataGridViewCell>().Where(c => !c.OwningRow.Selected && !c.OwningColumn.Selected).ToList();
             return () =>
             {
-                foreach (DataGridViewRow row in rows)
-                {
-                    if (row.DataGridView == this)
-                        row.Selected = true;
-                }
-                foreach (DataGridViewColumn column in columns)
-                {
-                    if (column.DataGridView == this)
-                        column.Selected = true;
-                }
-                foreach (DataGridViewCell cell in cells)
-                {
-                    if (cell.DataGridView == this)
-                        cell.Selected = true;
-                }
+                bands.ForEach(b => b.Selected = true);
+                cells.ForEach(c => c.Selected = true);
             };
         }
 
-        private static void AddChange(SortedDictionary<int, Dictionary<int, object>> changes, DataGridViewCell cell, object value)
+        private void CommitChanges(IEnumerable<(DataGridViewCell c, object v)> changes)
         {
-            if (cell.ReadOnly || cell.OwningRow.IsNewRow || Convert.ToString(cell.Value) == Convert.ToString(value))
+            var start = CurrentCellAddress;
+            var restore = SaveSelection();
+            var rows = changes.Where(p => !p.c.ReadOnly && !p.c.OwningRow.IsNewRow && $"{p.c.Value}" != $"{p.v}")
+                .GroupBy(p => p.c.RowIndex).ToList();
+            if (rows.Count == 0)
                 return;
-            Dictionary<int, object> row;
-            if (!changes.TryGetValue(cell.RowIndex, out row))
-                changes.Add(cell.RowIndex, row = new Dictionary<int, object>());
-            row[cell.ColumnIndex] = value;
-        }
-
-        private void CommitChanges(SortedDictionary<int, Dictionary<int, object>> changes)
-        {
-            if (changes.Count == 0)
-                return;
-            Point start = CurrentCellAddress;
-            Action restore = SaveSelection();
-            foreach (KeyValuePair<int, Dictionary<int, object>> row in changes)
+            foreach (var row in rows)
             {
-                if (!SetCurrentCellAndKeepSelection(start.X >= 0 ? start.X : row.Value.Keys.First(), row.Key, true))
+                if (!SetCurrentCellAndKeepSelection(start.X >= 0 ? start.X : row.First().c.ColumnIndex, row.Key, true))
                     break;
                 TakeSnapshot(row.Key);
-                foreach (KeyValuePair<int, object> cell in row.Value)
-                    this[cell.Key, row.Key].Value = cell.Value;
+                foreach (var p in row)
+                    p.c.Value = p.v;
                 RaiseCommit(row.Key);
             }
             if (start.X >= 0)
@@ -464,119 +251,35 @@ namespace ConDataGrid
 
         private void TakeSnapshot(int row)
         {
-            DataGridViewRow snapshotRow = Rows[row];
-            if (snapshotRow == m_snapshotRow)
-                return;
-            m_snapshotRow = snapshotRow;
-            m_snapshotNew = snapshotRow.IsNewRow;
-            m_snapshot = snapshotRow.Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray();
+            if (!IsSnapRow(row))
+                (m_snapRow, m_snapNew, m_snap) = (Rows[row], Rows[row].IsNewRow, Rows[row].Cells.Cast<DataGridViewCell>().Select(c => c.Value).ToArray());
         }
 
-        private bool IsRowChanged(int row)
+        private bool IsSnapRow(int row) => row >= 0 && row < RowCount && Rows[row] == m_snapRow;
+
+        private void CommitIfChanged(int row)
         {
-            if (m_snapshotRow == null || row < 0 || row >= RowCount || Rows[row] != m_snapshotRow)
-                return false;
-            if (row == CurrentCellAddress.Y && IsCurrentCellDirty)
-                return true;
-            for (int i = 0; i < m_snapshot.Length && i < m_snapshotRow.Cells.Count; i++)
-            {
-                if (!Equals(m_snapshotRow.Cells[i].Value, m_snapshot[i]))
-                    return true;
-            }
-            return false;
+            if (IsSnapRow(row) && m_snapRow.Cells.Cast<DataGridViewCell>().Zip(m_snap, (c, v) => !Equals(c.Value, v)).Contains(true))
+                RaiseCommit(row);
         }
 
         private void RaiseCommit(int row)
         {
-            HandledEventArgs e = new HandledEventArgs(false);
-            m_commitRow = row;
-            try
-            {
-                CommitRequested?.Invoke(this, e);
-            }
-            finally
-            {
-                m_commitRow = -1;
-            }
-            DataGridViewRow snapshotRow = m_snapshotRow;
-            object[] snapshot = m_snapshot;
-            bool wasNew = m_snapshotNew;
-            m_snapshotRow = null;
-            m_snapshot = null;
-            if (e.Handled || snapshotRow == null || snapshotRow.DataGridView != this)
-                return;
-            if (wasNew && !snapshotRow.IsNewRow)
-            {
-                if (IsHandleCreated)
-                    BeginInvoke(new Action(() => RemoveRow(snapshotRow)));
-                else
-                    RemoveRow(snapshotRow);
-            }
+            CommitRowIndex = row;
+            var snapRow = Raise(CommitRequested) ? null : m_snapRow;
+            CommitRowIndex = -1;
+            m_snapRow = null;
+            if (m_snapNew && snapRow?.IsNewRow == false)
+                BeginInvoke(new Action(() => snapRow.DataGridView?.Rows.Remove(snapRow)));
             else
-            {
-                for (int i = 0; i < snapshot.Length && i < snapshotRow.Cells.Count; i++)
-                    snapshotRow.Cells[i].Value = snapshot[i];
-            }
+                snapRow?.SetValues(m_snap);
         }
 
-        private void RemoveRow(DataGridViewRow row)
+        private bool Raise(HandledEventHandler handler)
         {
-            if (row.DataGridView == this && !row.IsNewRow)
-                Rows.Remove(row);
-        }
-
-        private bool RaiseAction()
-        {
-            HandledEventArgs e = new HandledEventArgs(false);
-            ActionRequested?.Invoke(this, e);
+            var e = new HandledEventArgs();
+            handler?.Invoke(this, e);
             return e.Handled;
-        }
-
-        private static StringAlignment TextAlignment(DataGridViewContentAlignment alignment)
-        {
-            switch (alignment)
-            {
-                case DataGridViewContentAlignment.TopCenter:
-                case DataGridViewContentAlignment.MiddleCenter:
-                case DataGridViewContentAlignment.BottomCenter:
-                    return StringAlignment.Center;
-                case DataGridViewContentAlignment.TopRight:
-                case DataGridViewContentAlignment.MiddleRight:
-                case DataGridViewContentAlignment.BottomRight:
-                    return StringAlignment.Far;
-                default:
-                    return StringAlignment.Near;
-            }
-        }
-
-        private static void SetClipboardText(string text)
-        {
-            try
-            {
-                if (text.Length == 0)
-                    Clipboard.Clear();
-                else
-                    Clipboard.SetText(text);
-                s_clipboardText = null;
-            }
-            catch (Exception)
-            {
-                s_clipboardText = text;
-            }
-        }
-
-        private static string GetClipboardText()
-        {
-            if (s_clipboardText != null)
-                return s_clipboardText;
-            try
-            {
-                return Clipboard.ContainsText() ? Clipboard.GetText() : null;
-            }
-            catch (Exception)
-            {
-                return null;
-            }
         }
     }
 }
