@@ -66,8 +66,11 @@ internal unsafe partial class Module1
         CreateWnd(&frame->m_wndLabelCombo, hwnd, (int)IDC_LABEL_COMBO, "combo", "", 0);
         frame->m_pFont = (CFont*)@new((uint)sizeof(CFont));
         frame->m_pFont->m_hObject = GetStockObject(17 /* DEFAULT_GUI_FONT */);
-        CWnd_SetFont((CWnd*)&frame->m_wndLinkCombo, frame->m_pFont, 0);
-        CWnd_SetFont((CWnd*)&frame->m_wndLabelCombo, frame->m_pFont, 0);
+        if (CFont_operator_HFONT(frame->m_pFont) != null)
+        {
+            CWnd_SetFont((CWnd*)&frame->m_wndLinkCombo, frame->m_pFont, 0);
+            CWnd_SetFont((CWnd*)&frame->m_wndLabelCombo, frame->m_pFont, 0);
+        }
         string table = Str(cs->lpCreateParams);
         FillTemplateCombo(&frame->m_wndLinkCombo, s_linkTemplates, table);
         FillTemplateCombo(&frame->m_wndLabelCombo, s_labelTemplates, table);

@@ -438,6 +438,9 @@ internal unsafe partial class Module1
         PumpPostedMessages();
         Application.DoEvents();
         PumpPostedMessages();
+        // Idle time: the frame brings its toolbar up to date.
+        if (CConDataViewManager_m_pView != null)
+            SendMessageW(HostWindow("frame"), 0x0363 /* WM_IDLEUPDATECMDUI */, 0u, 0);
     }
 
     /// <summary>A click on a dialog's radio or check box flips its check before the dialog hears of it.</summary>

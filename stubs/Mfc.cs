@@ -497,12 +497,12 @@ internal unsafe partial class Module1
         w.exStyle = (uint)cs->dwExStyle;
         w.cx = cs->cx;
         w.cy = cs->cy;
-        if (SendMessageW(hwnd, 1 /* WM_CREATE */, 0, (int)cs) == -1)
-        {
+        bool bCreated = SendMessageW(hwnd, 1 /* WM_CREATE */, 0, (int)cs) != -1;
+        free((void*)cs->lpszName);
+        free(cs);
+        if (!bCreated)
             DestroyWindow(hwnd);
-            return 0;
-        }
-        return 1;
+        return bCreated ? 1 : 0;
     }
 
     /// <summary>Sends WM_DESTROY to the window, then its children, and removes them.</summary>
