@@ -1,5 +1,7 @@
 // Stand-in for MFC, ATL and msclr: the classes and functions of these libraries that the plug-in calls,
-// kept in the arena (stubs/Crt.cs) with the layouts the plug-in reads.
+// kept in the arena (stubs/Crt.cs) with the layouts the plug-in reads. The printer: print preview draws each page
+// into a Bitmap; the CDC holds an arena copy of the first 512 bytes of the HDC that Graphics.GetHdc() gives for it,
+// and libgdiplus draws through that copy into the bitmap.
 using System;
 using System.Collections.Generic;
 using System.Linq;
