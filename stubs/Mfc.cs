@@ -468,14 +468,14 @@ internal unsafe partial class Module1
         return false;
     }
 
-    /// <summary>Unhandled: a frame's command goes on to its views, a destroyed preview ends the preview, the rest
-    /// is the window's own processing.</summary>
+    /// <summary>Unhandled: a frame's command goes on to its view (the pane, AFX_IDW_PANE_FIRST), the rest is the
+    /// window's own processing.</summary>
     private static int RouteDefault(Wnd w, uint msg, uint wParam, int lParam)
     {
         if (msg == 273 && CObject_IsKindOf((CObject*)w.owner, FrameWndGetThisClass()) != 0)
         {
             foreach (Wnd child in Children(w.hwnd))
-                if (child.owner != 0 && CObject_IsKindOf((CObject*)child.owner, CView_GetThisClass()) != 0)
+                if (child.owner != 0 && child.id == 0xE900)
                     return SendMessageW(child.hwnd, msg, wParam, lParam);
         }
         return DefWindowProc(w, msg, wParam, lParam);
