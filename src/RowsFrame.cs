@@ -105,20 +105,18 @@ internal unsafe partial class Module1
         return (CConRowsView*)WndGetDlgItem((CWnd*)frame, 0xE900 /* AFX_IDW_PANE_FIRST */);
     }
 
-    /// <summary>Auto view and auto select are enabled only when the view is not locked and a link template is selected.</summary>
     internal static void UpdateTemplateState(CConRowsFrame* frame, bool locked, bool refresh)
     {
         frame->m_bViewLocked = locked;
-        bool bEnable = !locked && IsLinkTemplateSelected(frame, false);
-        frame->m_bAutoViewEnabled = bEnable;
-        frame->m_bAutoSelectEnabled = bEnable;
         if (refresh)
             RefreshFrame(frame);
     }
 
-    /// <summary>The toolbar buttons' enabled and checked states from the current state.</summary>
+    /// <summary>The toolbar buttons' enabled and checked states from the current state. Auto view and auto select
+    /// are enabled only when the view is not locked and a link template is selected.</summary>
     internal static void RefreshFrame(CConRowsFrame* frame)
     {
+        frame->m_bAutoViewEnabled = frame->m_bAutoSelectEnabled = !frame->m_bViewLocked && IsLinkTemplateSelected(frame, false);
         CConRowsView* view = FrameView(frame);
         bool bReady = view != null && GetRecordset(view) != null;
         bool bLink = bReady && IsLinkTemplateSelected(frame, false);
@@ -354,13 +352,16 @@ internal unsafe partial class Module1
         }
     }
 
-    private static List<int> LinkedObjects(CConRowsView* view)
+    private static List<int> LinkedObjects(CConRowsView* view, List<string> keys = null)
     {
         tagCSelObjKeyValues values = default(tagCSelObjKeyValues);
         GatherLinkedObjects(view, &values);
         var ids = new List<int>();
         for (int i = 0; i < CDWordArray_GetSize(&values.m_ids); i++)
+        {
             ids.Add(((int*)values.m_ids.m_pData)[i]);
+            keys?.Add(Str(((int*)values.m_keys.m_pData)[i]));
+        }
         CSelObjKeyValues_RemoveAll(&values);
         return ids;
     }
@@ -381,9 +382,10 @@ internal unsafe partial class Module1
     /// <summary>Removes the links of the selected records.</summary>
     internal static void CConRowsView_OnDeleteLinks(CConRowsView* @__this)
     {
-        List<int> ids = LinkedObjects(@__this);
+        var keys = new List<string>();
+        List<int> ids = LinkedObjects(@__this, keys);
         string table = TableName(@__this);
-        s_links.RemoveAll(l => l.kind == "link" && l.table == table && ids.Contains(l.objectId));
+        s_links.RemoveAll(l => l.kind == "link" && l.table == table && ids.Where((id, i) => id == l.objectId && keys[i] == l.key).Any());
     }
 
     internal static void CConRowsView_OnClearMarks(CConRowsView* @__this)
@@ -402,15 +404,9 @@ internal unsafe partial class Module1
         if (!CConDataView_IsReady(pView) || TableName(pView->m_pRowsView) != Str(pObj->m_strTable))
             return;
         CConRowsView* view = pView->m_pRowsView;
-        DataTable table = CConRecordset_Table(GetRecordset(view));
-        int nRecord = table.Rows.IndexOf(table.Rows.Cast<DataRow>().FirstOrDefault(r => r[0].ToString() == Str(pObj->m_strKey)));
-        for (int i = 0; i < view->m_marks.m_nSize; i++)
-            if (*CIntArray_GetAt(&view->m_marks, i) == nRecord)
-                return;
-        if (nRecord < 0)
-            return;
-        CIntArray_SetSize(&view->m_marks, view->m_marks.m_nSize + 1, -1);
-        *CIntArray_ElementAt(&view->m_marks, view->m_marks.m_nSize - 1) = nRecord;
+        List<string> keys = MarkedKeys(view);
+        keys.Add(Str(pObj->m_strKey));
+        SetMarkedKeys(view, keys);
         RefreshGridView(view);
     }
 

@@ -268,10 +268,12 @@ internal unsafe partial class Module1
         DataTable table = HostReadTable(CConRecordset_Table(pRecordset).TableName);
         if (table == null)
             return;
+        List<string> marked = MarkedKeys(@__this);
         GCHandle handle = GCHandle.FromIntPtr(new IntPtr(pRecordset->m_table.m_handle));
         handle.Target = table;
         pRecordset->m_bReadOnly = (bool)table.ExtendedProperties["readonly"] ? 1 : 0;
         CConRecordset_Sort(pRecordset, &@__this->m_sortInfo);
+        SetMarkedKeys(@__this, marked);
         RefreshGridView(@__this);
     }
 
@@ -310,8 +312,9 @@ internal unsafe partial class Module1
             SetStr(&value, grid.Rows[nRecord].Cells[i].Value?.ToString());
             CRowDataCache_SetFieldValue(cache, i, (ATL.CStringT*)&value);
         }
-        // A new row that the user left empty makes no record.
-        bool bOk = CConRowsView_IsEditable(e) && !(bNew && grid.Rows[nRecord].Cells.Cast<DataGridViewCell>().All(c => $"{c.Value}" == ""));
+        // A new row that the user left empty makes no record and ends the edit.
+        bool bEmpty = bNew && grid.Rows[nRecord].Cells.Cast<DataGridViewCell>().All(c => $"{c.Value}" == "");
+        bool bOk = CConRowsView_IsEditable(e) && !bEmpty;
         if (bOk)
         {
             DataRow row = bNew ? table.NewRow() : table.Rows[nRecord];
@@ -332,6 +335,8 @@ internal unsafe partial class Module1
         }
         SetStr(&value, null);
         cache->m_nRowIndex = -1;
+        if (bEmpty)
+            e->m_nEditRow = -1;
         if (!bOk)
             return false;
         e->m_nEditRow = -1;
@@ -588,18 +593,18 @@ internal unsafe partial class Module1
     internal static bool CConRowsView_SetColumnsWithCollation(CConRowsView* @__this, char* szColumns, char* szCollation)
     {
         ConDataGridView grid = CConRowsView_DataGridView(@__this);
-        if (!CConRowsView_SetColumns(@__this, szColumns))
-            return false;
         var keys = new List<CSortInfo>();
         foreach (string part in new string(szCollation).Split(','))
         {
             string[] words = part.Trim().Split(' ');
-            DataGridViewColumn column = FindGridColumn(grid, words[0]);
+            DataGridViewColumn column = grid == null ? null : FindGridColumn(grid, words[0]);
             if (column == null)
                 return false;
             bool bDesc = words.Length > 1 && string.Equals(words[1], "DESC", StringComparison.OrdinalIgnoreCase);
             keys.Add(new CSortInfo { m_nColumn = column.Index, m_order = bDesc ? CSortInfo.SORTORDER.Descending : CSortInfo.SORTORDER.Ascending });
         }
+        if (!CConRowsView_SetColumns(@__this, szColumns))
+            return false;
         SortRecords(@__this, keys);
         return true;
     }
@@ -610,8 +615,33 @@ internal unsafe partial class Module1
         CSortInfoArray_SetSize(&e->m_sortInfo, keys.Count, -1);
         for (int i = 0; i < keys.Count; i++)
             *CSortInfoArray_ElementAt(&e->m_sortInfo, i) = keys[i];
+        List<string> marked = MarkedKeys(e);
         CConRecordset_Sort(GetRecordset(e), &e->m_sortInfo);
+        SetMarkedKeys(e, marked);
         RefreshGridView(e);
+    }
+
+    /// <summary>The keys (column 0) of the marked records: the marks hold record indices, which a new order moves.</summary>
+    private static List<string> MarkedKeys(CConRowsView* e)
+    {
+        DataTable table = CConRecordset_Table(GetRecordset(e));
+        var keys = new List<string>();
+        for (int i = 0; i < e->m_marks.m_nSize; i++)
+            if (*CIntArray_GetAt(&e->m_marks, i) < table.Rows.Count)
+                keys.Add(table.Rows[*CIntArray_GetAt(&e->m_marks, i)][0].ToString());
+        return keys;
+    }
+
+    private static void SetMarkedKeys(CConRowsView* e, List<string> keys)
+    {
+        DataTable table = CConRecordset_Table(GetRecordset(e));
+        CIntArray_SetSize(&e->m_marks, 0, -1);
+        for (int r = 0; r < table.Rows.Count; r++)
+            if (keys.Contains(table.Rows[r][0].ToString()))
+            {
+                CIntArray_SetSize(&e->m_marks, e->m_marks.m_nSize + 1, -1);
+                *CIntArray_ElementAt(&e->m_marks, e->m_marks.m_nSize - 1) = r;
+            }
     }
 
     /// <summary>WM_USER + 1: sorts by column lParam, ascending for wParam 0.</summary>

@@ -39,6 +39,8 @@ public unsafe class FrameTests
         Assert.Equal("Part", Combo(true).items[1]);
         Assert.True(Module1.RemoveTemplateName(Frame, true, Name("Owner")));
         Assert.Equal(0, Combo(true).curSel);
+        Module1.SendMessageW(*(int*)((byte*)Frame + 32), 0x0363 /* WM_IDLEUPDATECMDUI */, 0u, 0);
+        Assert.False(Frame->m_bAutoViewEnabled);
         Assert.True(Module1.CConDataView_SetLinkComponentName(Module1.CConDataViewManager_m_pView, S("supp")));
         Assert.Equal("Supplier", Combo(true).text);
         Assert.True(Frame->m_bAutoViewEnabled);
@@ -94,8 +96,9 @@ public unsafe class FrameTests
         Assert.Equal(4, Module1.s_links.Count(l => l.kind == "label"));
         Assert.True(Module1.CConDataView_ViewLinkedObjects(bar));
         Assert.Equal(6, Module1.s_zoomed.Count);
+        Module1.s_links.Add(new HostLink { kind = "link", objectId = Module1.s_selection[0], table = "PARTS", key = "P4" });
         Assert.True(Module1.CConDataView_DeleteLinks(bar));
-        Assert.Equal(4, Module1.s_links.Count);
+        Assert.Equal(5, Module1.s_links.Count);
     });
 
     [Fact]
@@ -112,6 +115,8 @@ public unsafe class FrameTests
         Assert.Null(Grid.Rows[1].HeaderCell.Value);
         Module1.CDataViewLinkTReactor_objectOverruled((CDataViewLinkTReactor*)Module1.s_reactors[0].reactor, null, LinkOf("P1"), LinkOf("P4"));
         Assert.Equal(new object[] { "*", null, null, "*" }, Enumerable.Range(0, 4).Select(i => Grid.Rows[i].HeaderCell.Value));
+        Module1.CConRowsView_OnSortColumn(RowsView, 1, 2);
+        Assert.Equal(new object[] { null, "*", null, "*" }, Enumerable.Range(0, 4).Select(i => Grid.Rows[i].HeaderCell.Value));
         System.IO.File.WriteAllText(System.IO.Path.Combine(Module1.s_dataDir, "PARTS.csv"), Parts.Replace("Nut", "Screw"));
         Assert.True(Module1.CConDataView_Reload(bar));
         Assert.Equal("P2 Screw 5 ", Module1.s_links[0].text);

@@ -95,6 +95,9 @@ public unsafe class RowsViewTests
         Grid.EditingControl.Text = "P9";
         Assert.True(Module1.EndEditing(RowsView));
         Assert.EndsWith(",,,\nP9,,,\n", TableFile);
+        Cmd(Module1.ID_GOTO_NEW_ROW);
+        Assert.True(Module1.EndEditing(RowsView));
+        Assert.Equal(6, Module1.GetRecordCount(RowsView));
     });
 
     [Fact]
@@ -137,6 +140,7 @@ public unsafe class RowsViewTests
         Assert.Equal(DataGridViewContentAlignment.MiddleCenter, Grid.Columns[2].DefaultCellStyle.Alignment);
         var bar = Module1.CConDataViewManager_m_pView;
         Assert.False(Module1.CConDataView_SetColumns(bar, S("Qty,Bogus")));
+        Assert.False(Module1.CConDataView_SetColumnsWithCollation(bar, S("Qty,PartNo"), S("Bogus")));
         Assert.True(Grid.Columns[1].Visible);
         Assert.True(Module1.CConDataView_SetColumnsWithCollation(bar, S("Qty,PartNo"), S("Qty,PartNo DESC")));
         Assert.Equal(new[] { false, true }, new[] { Grid.Columns[1].Visible, Grid.Columns[0].Visible });
