@@ -253,6 +253,9 @@ internal unsafe partial class Module1
         if (init != 0)
             ((delegate*<void*, int>)init)(dlg);
         s_dialog = (int)dlg;
+        if (s_pressedButton != 0)
+            PostMessageW(*(int*)((byte*)dlg + 32), 273u /* WM_COMMAND, BN_CLICKED */, s_pressedButton, 0);
+        s_pressedButton = 0;
     }
 
     /// <summary>DoModal: reads host commands until ok (IDOK 1, after saving the controls) or cancel (IDCANCEL 2); the
@@ -298,8 +301,9 @@ internal unsafe partial class Module1
         s_reactors.RemoveAll(r => r.reactor == (int)reactor);
     }
 
-    /// <summary>Tells every reactor of an erased or modified object, once per link or label it holds.</summary>
-    private static void HostObjectEvent(int objectId, bool erase)
+    /// <summary>Tells every reactor of an erased, modified or overruled object, once per link or label it holds;
+    /// overruling (newKey) moves them to the record newKey.</summary>
+    private static void HostObjectEvent(int objectId, bool erase, string newKey = null)
     {
         if (erase)
             s_drawing.Remove(objectId);
@@ -311,9 +315,18 @@ internal unsafe partial class Module1
             obj->m_strKey = NewStr(link.key);
             if (erase)
                 s_links.Remove(link);
+            CAseObj* pNew = obj;
+            if (newKey != null)
+            {
+                pNew = (CAseObj*)@new((uint)sizeof(CAseObj));
+                *pNew = *obj;
+                pNew->m_strKey = NewStr(link.key = newKey);
+            }
             foreach (var r in s_reactors.Where(r => r.kind == link.kind).ToList())
             {
-                if (erase)
+                if (newKey != null)
+                    ((delegate*<void*, AcDbDatabase*, CAseObj*, CAseObj*, void>)r.overruled)((void*)r.reactor, null, obj, pNew);
+                else if (erase)
                     ((delegate*<void*, AcDbDatabase*, CAseObj*, EAsiBoolean, void>)r.erased)((void*)r.reactor, null, obj, EAsiBoolean.BTrue);
                 else
                     ((delegate*<void*, AcDbDatabase*, CAseObj*, void>)r.modified)((void*)r.reactor, null, obj);
@@ -337,6 +350,8 @@ internal unsafe partial class Module1
     // ---- The host command line
 
     private static int s_dialog;
+    /// <summary>The button the next dialog gets pressed as soon as it shows.</summary>
+    private static uint s_pressedButton;
     /// <summary>Where the host's commands come from.</summary>
     internal static TextReader s_input = Console.In;
     private static readonly Type[] s_openTypes = { typeof(CConDataView*), typeof(CConDataViewManager*), typeof(CConRowsFrame*),
@@ -403,7 +418,8 @@ internal unsafe partial class Module1
                     break;
                 case "erase":
                 case "modify":
-                    HostObjectEvent(int.Parse(a[1]), a[0] == "erase");
+                case "relink":
+                    HostObjectEvent(int.Parse(a[1]), a[0] == "erase", a[0] == "relink" ? a[2] : null);
                     Console.WriteLine(a[0] + " " + a[1] + ": done");
                     break;
                 case "key":
@@ -416,6 +432,10 @@ internal unsafe partial class Module1
                 case "choose":
                     s_chosenCommand = ParseUInt(a[1]);
                     Console.WriteLine("choose " + a[1]);
+                    break;
+                case "press":
+                    s_pressedButton = ParseUInt(a[1]);
+                    Console.WriteLine("press " + a[1]);
                     break;
                 case "dock":
                 case "float":
@@ -491,7 +511,7 @@ internal unsafe partial class Module1
                 args.Add(new IntPtr(open[k]));
             else if (t == typeof(char*))
                 args.Add(new IntPtr(NewStr(words[w++])));
-            else if (t == typeof(ATL.CStringT*))
+            else if (t == typeof(ATL.CStringT*) || t == typeof(ATL.CStringW*))
             {
                 int str = (int)@new(4u);
                 *(int*)str = NewStr(words[w++]);

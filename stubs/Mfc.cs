@@ -813,6 +813,9 @@ internal unsafe partial class Module1
 
     internal static void CView_OnEndPrintPreview(CView* view, CDC* pDC, CPrintInfo* pInfo)
     {
+        nint end = Slot(view, VT.OnEndPrinting);
+        if (end != 0)
+            ((delegate*<void*, CDC*, void>)end)(view, pDC);
         free(pInfo);
     }
 
