@@ -243,8 +243,7 @@ internal unsafe partial class Module1
         foreach (DataRow row in CConRecordset_Table(pRecordset).Rows)
             grid.Rows.Add(row.ItemArray);
         for (int i = 0; i < e->m_marks.m_nSize; i++)
-            if (*CIntArray_GetAt(&e->m_marks, i) < GetRecordCount(e))
-                grid.Rows[*CIntArray_GetAt(&e->m_marks, i)].HeaderCell.Value = "*";
+            grid.Rows[*CIntArray_GetAt(&e->m_marks, i)].HeaderCell.Value = "*";
     }
 
     /// <summary>Reloads the rows after the document changed, keeping the current cell where it still exists.</summary>
@@ -508,9 +507,7 @@ internal unsafe partial class Module1
     internal static bool FindColumnNoSync(CConRowsView* e, char* szColumn)
     {
         ConDataGridView grid = CConRowsView_DataGridView(e);
-        string name = new string(szColumn);
-        DataGridViewColumn column = grid?.Columns.Cast<DataGridViewColumn>()
-            .FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+        DataGridViewColumn column = grid == null ? null : FindGridColumn(grid, new string(szColumn));
         if (column == null)
             return false;
         column.Visible = true;
@@ -588,7 +585,7 @@ internal unsafe partial class Module1
             column.DisplayIndex = p - 2;
     }
 
-    /// <summary>SetColumns, then sorts the records by the collation ("A DESC,B").</summary>
+    /// <summary>Checks the collation ("A DESC,B"), then SetColumns and sorts the records by it.</summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool CConRowsView_SetColumnsWithCollation(CConRowsView* @__this, char* szColumns, char* szCollation)
     {
@@ -627,8 +624,7 @@ internal unsafe partial class Module1
         DataTable table = CConRecordset_Table(GetRecordset(e));
         var keys = new List<string>();
         for (int i = 0; i < e->m_marks.m_nSize; i++)
-            if (*CIntArray_GetAt(&e->m_marks, i) < table.Rows.Count)
-                keys.Add(table.Rows[*CIntArray_GetAt(&e->m_marks, i)][0].ToString());
+            keys.Add(table.Rows[*CIntArray_GetAt(&e->m_marks, i)][0].ToString());
         return keys;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the C runtime and kernel32: one arena mapped below 4 GiB that every native allocation comes from,
+// Stand-in for the C runtime and kernel32: one arena mapped below 2 GiB that every native allocation comes from,
 // and the exceptions that AfxThrow* and AtlThrow raise.
 using System;
 using System.Collections.Generic;
