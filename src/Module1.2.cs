@@ -741,6 +741,10 @@ internal partial class Module1
                     {
                         flag = false;
                     }
+                    finally
+                    {
+                        graphics.Dispose();
+                    }
                 }
                 else
                 {
@@ -1128,7 +1132,11 @@ internal partial class Module1
                         num3 = 89478485u;
                     }
                     uint num4 = num3 * 24u;
-                    CArchive_Write(ar, (void*)ptr, num4);
+                    for (uint i = 0u; i < num3; i++)
+                    {
+                        SerializeStringElements(ar, (ATL.CStringT*)(ptr + i), 2);
+                        CArchive_Write(ar, (byte*)(ptr + i) + 8, 16u);
+                    }
                     num -= num3;
                     ptr = (tagCColumnInfo*)((byte*)ptr + num4);
                 }
@@ -1155,10 +1163,14 @@ internal partial class Module1
                     }
                     num7 = num6 * 24u;
                     // A short read raises an archive exception instead of returning.
-                    if (CArchive_Read(ar, (void*)ptr2, num7) != num7)
+                    for (uint i = 0u; i < num6; i++)
                     {
-                        AfxThrowArchiveException(3, null);
-                        return;
+                        SerializeStringElements(ar, (ATL.CStringT*)(ptr2 + i), 2);
+                        if (CArchive_Read(ar, (byte*)(ptr2 + i) + 8, 16u) != 16u)
+                        {
+                            AfxThrowArchiveException(3, null);
+                            return;
+                        }
                     }
                     num5 -= num6;
                     ptr2 = (tagCColumnInfo*)((byte*)ptr2 + num7);

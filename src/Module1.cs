@@ -144,7 +144,7 @@ internal partial class Module1
 
         GCHandle handle = (GCHandle)new IntPtr(pCtl->m_winformsEvtHelperHandle);
         CWinFormsEventsHelper pEvtHelper = (CWinFormsEventsHelper)handle.Target;
-        pControl = pEvtHelper.m_pControl;
+        pControl = pEvtHelper?.m_pControl;
 
         GCHandle handle2 = (GCHandle)new IntPtr(pCtl->m_winformsEvtHelperHandle);
         // Throws an invalid-argument exception when the helper's handle target or its control is

@@ -42,11 +42,14 @@ public unsafe class FoundationTests
         Assert.Equal(-7, *Module1.CIntArray_GetAt(RoundTrip(ints, &Module1.CIntArray_Serialize), 2));
 
         var columns = (CColumnInfoArray*)Module1.@new(20);
-        var info = new tagCColumnInfo { m_nIndex = 4, m_nWidth = 80, m_bVisible = true, m_nAlign = 2 };
+        var info = new tagCColumnInfo { m_strName = Module1.NewStr("Qty"), m_nIndex = 4, m_nWidth = 80, m_bVisible = true, m_nAlign = 2 };
         Module1.CColumnInfoArray_SetAtGrow(columns, 1, &info);
         CColumnInfoArray* columnsCopy = RoundTrip(columns, &Module1.CColumnInfoArray_Serialize);
         Assert.Equal(2, columnsCopy->m_nSize);
         Assert.Equal(80, ((tagCColumnInfo*)columnsCopy->m_pData)[1].m_nWidth);
+        Module1.SetStr(&((tagCColumnInfo*)columns->m_pData)[1].m_strName, "");
+        Module1.NewStr("Nut");
+        Assert.Equal("Qty", Module1.Str(((tagCColumnInfo*)columnsCopy->m_pData)[1].m_strName));
 
         var strings = (CStringFieldArray*)Module1.@new(20);
         Module1.CStringFieldArray_SetSize(strings, 2, -1);
